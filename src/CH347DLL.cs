@@ -143,6 +143,21 @@ namespace CH341A_Programmer
 
     // USB Definitions
     [StructLayout(LayoutKind.Explicit)]
+    public struct mUSB_SETUP_PKT
+    {
+        [FieldOffset(0)]
+        public byte mUspReqType;            // 请求类型
+        [FieldOffset(1)]
+        public byte mUspRequest;            // 请求代码
+        [FieldOffset(2)]
+        public UInt16 mUspValue;            // 值参数
+        [FieldOffset(4)]
+        public UInt16 mUspIndex;            // 索引参数
+        [FieldOffset(6)]
+        public UInt16 mLength;              // 数据阶段的长度
+    }
+
+    [StructLayout(LayoutKind.Explicit)]
     public struct mWIN32_COMMAND_USB_SETUP_PKT
     {
         [FieldOffset(0)]
@@ -178,5 +193,36 @@ namespace CH341A_Programmer
         [FieldOffset(8)]
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 32)]
         public byte[] mBuffer; // 数据缓冲区
+    }
+
+    /// <summary>
+    /// Calls into the CH347's vendor library: CH347DLL.DLL on Windows, libCH347DLL.so under Mono.
+    /// Only the functions that UsbManager uses are declared.
+    /// </summary>
+    public class CH347DLL
+    {
+        [DllImport("CH347DLL.dll")]
+        public static extern IntPtr CH347OpenDevice(uint DevI);
+
+        [DllImport("CH347DLL.dll")]
+        public static extern bool CH347CloseDevice(uint iIndex);
+
+        [DllImport("CH347DLL.dll")]
+        public static extern bool CH347SPI_Init(uint iIndex, ref SPI_CONFIG SpiCfg);
+
+        [DllImport("CH347DLL.dll")]
+        public static extern bool CH347SPI_SetChipSelect(uint iIndex, ushort iEnableSelect, ushort iChipSelect, uint iIsAutoDeativeCS, uint iActiveDelay, uint iDelayDeactive);
+
+        [DllImport("CH347DLL.dll")]
+        public static extern bool CH347StreamSPI4(uint iIndex, uint iChipSelect, uint iLength, byte[] ioBuffer);
+
+        [DllImport("CH347DLL.dll")]
+        public static extern bool CH347I2C_Set(uint iIndex, uint iMode);
+
+        [DllImport("CH347DLL.dll")]
+        public static extern bool CH347I2C_SetDelaymS(uint iIndex, uint iDelay);
+
+        [DllImport("CH347DLL.dll")]
+        public static extern bool CH347StreamI2C(uint iIndex, uint iWriteLength, byte[] iWriteBuffer, uint iReadLength, byte[] oReadBuffer);
     }
 }
