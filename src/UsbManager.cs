@@ -124,26 +124,25 @@ namespace CH341A_Programmer
 
             MemoryStream CompleteDump = new MemoryStream();
             int nitxec = 0;
-            // The buffer is sized from the caller's pageSize before the clamps below, so the
-            // clamps can only shrink the chunk, never grow it past the buffer.
+            // A page size of zero or less would make the read loop never advance. The clamp to 1
+            // prevents that, and comes before the buffer is sized from pageSize, so the clamps
+            // below can only shrink the chunk, never grow it past the buffer.
+            if (pageSize < 0x01) pageSize = 0x01;
+
             byte[] IOBuffer = new byte[pageSize];
             long Realsize = 0;
 
             if (pageSize > IOBuffer.Length)
                 pageSize = IOBuffer.Length;
 
-            // A page size of zero or less would make the read loop never advance. The clamp to 1
-            // prevents that.
-            if (pageSize < 0x01) pageSize = 0x01;
-
             // With a chip smaller than one page, the whole chip is read in a single transfer.
             if (pageSize > chipSize) pageSize = chipSize;
 
             if (pb != null)
             {
-                // Integer division gives the number of full pages. For example, 2048 / 16 = 128
-                // steps. A short last chunk adds one more step beyond Maximum.
-                pb.Maximum = chipSize / pageSize;
+                // Rounded up, so that a short last chunk has its step. For example, 1000 bytes in
+                // pages of 64 give 16 steps.
+                pb.Maximum = (chipSize + pageSize - 1) / pageSize;
                 pb.Value = 0;
             }
 
@@ -363,7 +362,7 @@ namespace CH341A_Programmer
 
             if (pb != null)
             {
-                pb.Maximum = chipSize / pageSize;
+                pb.Maximum = (chipSize + pageSize - 1) / pageSize;
                 pb.Value = 0;
             }
 
@@ -825,7 +824,7 @@ namespace CH341A_Programmer
 
             if (pb != null)
             {
-                pb.Maximum = chipSize / realPageSize;
+                pb.Maximum = (chipSize + realPageSize - 1) / realPageSize;
                 pb.Value = 0;
             }
 
@@ -959,7 +958,7 @@ namespace CH341A_Programmer
 
             if (pb != null)
             {
-                pb.Maximum = chipSize / realPageSize;
+                pb.Maximum = (chipSize + realPageSize - 1) / realPageSize;
                 pb.Value = 0;
             }
 
@@ -1036,7 +1035,7 @@ namespace CH341A_Programmer
 
             if (pb != null)
             {
-                pb.Maximum = chipSize / realPageSize;
+                pb.Maximum = (chipSize + realPageSize - 1) / realPageSize;
                 pb.Value = 0;
             }
 
@@ -1082,8 +1081,9 @@ namespace CH341A_Programmer
 
         /// <summary>
         /// Address width by chip size: under 512 bytes uses 1 byte; 512 bytes uses 1 byte with the
-        /// offset reduced by 256 for the upper half; up to 64 KiB uses 2 bytes; larger chips use 3
-        /// bytes. A chipSize of 0 or less leaves cmdLen at 0, so only the read is performed.
+        /// offset reduced by 256 and opcode 0x0B for the upper half; up to 64 KiB uses 2 bytes;
+        /// larger chips use 3 bytes. A chipSize of 0 or less leaves cmdLen at 0, so only the read
+        /// is performed.
         /// </summary>
         public static int ReadSPI95(int address, int pageSize, int chipSize, ref byte[] buffer)
         {
@@ -1104,8 +1104,9 @@ namespace CH341A_Programmer
                 }
                 else
                 {
-                    // For example, address 300 becomes 44. Unlike WriteSPI95, READ_DATA is kept
-                    // for the upper half.
+                    // For example, address 300 becomes 44. As in WriteSPI95, the upper half takes
+                    // its own opcode, with A8 set.
+                    cmd[0] = 0x0B;
                     cmd[1] = (byte)(address - 256);
                 }
                 cmdLen = 2;
@@ -1200,7 +1201,8 @@ namespace CH341A_Programmer
            
             int readPosition = 0; //Kaldigi yer
            
-            int realPageSize = pageSize == "SSTB" || pageSize == "SSTW" ? 2048 : int.Parse(pageSize);
+            // The SST modes program one byte (SSTB) or one word (SSTW) per transfer.
+            int realPageSize = pageSize == "SSTB" ? 1 : pageSize == "SSTW" ? 2 : int.Parse(pageSize);
 
             byte[] IOBuffer = new byte[realPageSize];
 
@@ -1208,9 +1210,8 @@ namespace CH341A_Programmer
 
             if (pb != null)
             {
-                // For example, a 1000-byte stream with page 2048 gives 0. The clamp to 1 keeps a
-                // nonzero range.
-                pb.Maximum = stc / realPageSize;
+                // An empty stream gives 0. The clamp to 1 keeps a nonzero range.
+                pb.Maximum = (stc + realPageSize - 1) / realPageSize;
                 if(pb.Maximum == 0)
                 {
                     pb.Maximum = 1;
@@ -1488,8 +1489,8 @@ namespace CH341A_Programmer
             while (readPosition < chipSize / realPageSize)
             {
                 stream.Read(IOBuffer, 0, realPageSize);
-                // The page index is passed as the address argument of WriteSPI45.
-                numoutbytes += WriteSPI45(readPosition, realPageSize, IOBuffer);
+                // WriteSPI45 takes the page's byte address.
+                numoutbytes += WriteSPI45(readPosition * realPageSize, realPageSize, IOBuffer);
 
                 // Polls the 45-series status register between pages.
                 while (BusySPI45())
@@ -1536,8 +1537,7 @@ namespace CH341A_Programmer
         }
 
         /// <summary>
-        /// Status register 0xD7, where bit 7 set means ready. A set bit therefore makes this loop
-        /// exit, not continue.
+        /// Status register 0xD7, where bit 7 set means ready, so the chip is busy while it is clear.
         /// </summary>
         public static bool BusySPI45()
         {
@@ -1547,7 +1547,7 @@ namespace CH341A_Programmer
 
             BitArray regBit = new BitArray(register);
 
-            return regBit[7];
+            return !regBit[7];
         }
 
         public static int ReadRegisterSPI45(ref byte[] register, byte operationCode = 0xD7)
@@ -1571,7 +1571,7 @@ namespace CH341A_Programmer
 
             if (pb != null)
             {
-                pb.Maximum = chipSize / realPageSize;
+                pb.Maximum = (chipSize + realPageSize - 1) / realPageSize;
                 pb.Value = 0;
             }
 
@@ -2104,7 +2104,7 @@ namespace CH341A_Programmer
             }
             else
             {
-                // Throws if value exceeds Maximum, as the extra step for a short last chunk can.
+                // Throws if value exceeds Maximum.
                 pb.Value = value;
             }
         }
