@@ -25,51 +25,35 @@ namespace CH341A_Programmer
         /// </summary>
         I2C = 2,
     };
-    [StructLayout(LayoutKind.Explicit)]
+    /// <summary>
+    /// The fields follow each other in this order with no padding, as in SPI_CONFIG.
+    /// </summary>
+    [StructLayout(LayoutKind.Sequential, Pack = 1)]
     public struct DEV_INFOR
     {
-        [FieldOffset(0)]
         public byte iIndex;
-        [FieldOffset(0)]
         public IntPtr DevHandle;
-        [FieldOffset(0)]
         public UInt16 BulkOutEndpMaxSize;     // 输出块数据最大包长
-        [FieldOffset(2)]
         public UInt16 BulkInEndpMaxSize;      // 输入块数据最大包长
-        [FieldOffset(16)]
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
         public byte[] DevicePath;             // 设备路径
-        [FieldOffset(18)]
         public byte UsbClass;               // 保留，设备所在 USB 设备上的配置描述符中的接口，在接口描述符中的 bInterfaceClass 成员
-        [FieldOffset(19)]
         public byte FuncType;               // 保留，设备所在 USB 设备上的配置描述符中的接口，在接口描述符中的 bInterfaceSubClass 成员，一般用于表示接口功能，由厂商定义
-        [FieldOffset(35)]
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
         public byte[] DeviceID;           // 保留，设备设备的 ID，USB 设备则为设备描述符中的厂商 VID 和产品 PID
-        [FieldOffset(36)]
         public byte ChipMode;               // 保留，芯片的工作模式，由硬件自动识别得到，每个 USB 设备都有一个芯片模式参数，用于处理硬件兼容性问题，某些特殊需求也可以通过模式区分
-        [FieldOffset(37)]
         public byte UsbSpeedType;           // 保留，USB 速度类型，00=1.1，01=2.0 全速，02=2.0高速，03=3.0超速
-        [FieldOffset(38)]
         public byte CH347IfNum;             // 保留，当前 USB 设备工作于 CH347 的接口号，对于 CH347 为 0、1、2、3 分别表示接口 0、1、2、3
-        [FieldOffset(39)]
         public byte DataUpEndp;             // 保留，CH347 接口的输入所使用的端点号
-        [FieldOffset(40)]
         public byte DataDnEndp;             // 保留，CH347 接口的输出所使用的端点号
-        [FieldOffset(56)]
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
         public byte[] ProductString;              // 产品字符串
-        [FieldOffset(72)]
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
         public byte[] ManufacturerString;         // 厂商字符串
-        [FieldOffset(0)]
         public UInt32 WriteTimeout;          // USB发送超时，单位 mS
-        [FieldOffset(4)]
         public UInt32 ReadTimeout;           // USB接收超时，单位 mS
-        [FieldOffset(88)]
         [MarshalAs(UnmanagedType.ByValArray, SizeConst = 64)]
         public byte[] FuncDescStr;                // 保留，接口功能描述符
-        [FieldOffset(89)]
         public byte FirewareVer;                // 固件版本，高字节为主版本号，低字节为副版本号
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using CH341A_Programmer;
 using Xunit;
@@ -250,6 +251,39 @@ namespace CH341A_Programmer.Tests
             finally
             {
                 UsbManager.SPI_Speed = 0;
+            }
+        }
+        [Fact]
+        public void CH347DeviceInfoKeepsEachFieldApart()
+        {
+            DEV_INFOR info = new DEV_INFOR
+            {
+                iIndex = 1,
+                DevHandle = new IntPtr(2),
+                BulkOutEndpMaxSize = 512,
+                DevicePath = Bytes(64, 3),
+                DeviceID = Bytes(64, 4),
+                ProductString = Bytes(64, 5),
+                ManufacturerString = Bytes(64, 6),
+                WriteTimeout = 5000,
+                ReadTimeout = 3000,
+                FuncDescStr = Bytes(64, 7),
+                FirewareVer = 8
+            };
+            IntPtr native = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(DEV_INFOR)));
+            try
+            {
+                Marshal.StructureToPtr(info, native, false);
+                DEV_INFOR back = (DEV_INFOR)Marshal.PtrToStructure(native, typeof(DEV_INFOR));
+
+                Assert.Equal(new object[] { (byte)1, new IntPtr(2), (ushort)512, 5000u, 3000u, (byte)8 },
+                    new object[] { back.iIndex, back.DevHandle, back.BulkOutEndpMaxSize, back.WriteTimeout, back.ReadTimeout, back.FirewareVer });
+                Assert.Equal(info.DeviceID, back.DeviceID);
+                Assert.Equal(info.FuncDescStr, back.FuncDescStr);
+            }
+            finally
+            {
+                Marshal.FreeHGlobal(native);
             }
         }
     }
