@@ -216,9 +216,9 @@ namespace CH341A_Programmer
 
         /// <summary>
         /// Builds the I2C device address and word address for one chunk, then reads it. Types 2 to
-        /// 4 put the high address bits into bits 1 to 3 of the 7-bit device address 0x50. Types 5
+        /// 4 put the high address bits into bits 0 to 2 of the 7-bit device address 0x50. Types 5
         /// and 6 send two address bytes. For example, type 2 with address 0x1A0 gives high byte 1,
-        /// device 0x52, wire byte 0xA4, word byte 0xA0.
+        /// device 0x51, wire byte 0xA2, word byte 0xA0.
         /// </summary>
         public static int ReadI2CBlock(int addressType, long address, byte[] buffer, int pageSize)
         {
@@ -249,23 +249,23 @@ namespace CH341A_Programmer
             }
             else if (addressType == 2)
             {                
-                // Bit 0 of the high address byte selects bit 1 of the device address.
-                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
+                // Bit 0 of the high address byte selects bit 0 of the device address.
+                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
                 SlaveAddr1 = SlaveAddr;
                 DataAddr[0] = MemAddL;                
             }
             else if (addressType == 3)
             {                
-                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
-                if (MemAddH.IsBitSet(1)) SlaveAddr = SlaveAddr.SetBit(2); else SlaveAddr = SlaveAddr.ClearBit(2);
+                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
+                if (MemAddH.IsBitSet(1)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
                 SlaveAddr1 = SlaveAddr;
                 DataAddr[0] = MemAddL;                
             }
             else if (addressType == 4)
             {               
-                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
-                if (MemAddH.IsBitSet(1)) SlaveAddr = SlaveAddr.SetBit(2); else SlaveAddr = SlaveAddr.ClearBit(2);
-                if (MemAddH.IsBitSet(2)) SlaveAddr = SlaveAddr.SetBit(3); else SlaveAddr = SlaveAddr.ClearBit(3);
+                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
+                if (MemAddH.IsBitSet(1)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
+                if (MemAddH.IsBitSet(2)) SlaveAddr = SlaveAddr.SetBit(2); else SlaveAddr = SlaveAddr.ClearBit(2);
                 SlaveAddr1 = SlaveAddr;
                 DataAddr[0] = MemAddL;                
             }
@@ -280,7 +280,7 @@ namespace CH341A_Programmer
             {               
                 // Two address bytes, plus one extra high bit in the device address. This reaches
                 // 128 KiB in principle, but the UInt16 conversion limits it to 64 KiB.
-                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
+                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
                 SlaveAddr1 = SlaveAddr;
                 DataAddr[0] = MemAddL;
                 DataAddr[1] = MemAddH;
@@ -455,22 +455,22 @@ namespace CH341A_Programmer
             }
             else if (addressType == 2)
             {                
-                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
+                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
                 SlaveAddr1 = SlaveAddr;
                 DataAddr[0] = MemAddL;                
             }
             else if (addressType == 3)
             {                
-                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
-                if (MemAddH.IsBitSet(1)) SlaveAddr = SlaveAddr.SetBit(2); else SlaveAddr = SlaveAddr.ClearBit(2);
+                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
+                if (MemAddH.IsBitSet(1)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
                 SlaveAddr1 = SlaveAddr;
                 DataAddr[0] = MemAddL;               
             }
             else if (addressType == 4)
             {               
-                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
-                if (MemAddH.IsBitSet(1)) SlaveAddr = SlaveAddr.SetBit(2); else SlaveAddr = SlaveAddr.ClearBit(2);
-                if (MemAddH.IsBitSet(2)) SlaveAddr = SlaveAddr.SetBit(3); else SlaveAddr = SlaveAddr.ClearBit(3);
+                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
+                if (MemAddH.IsBitSet(1)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
+                if (MemAddH.IsBitSet(2)) SlaveAddr = SlaveAddr.SetBit(2); else SlaveAddr = SlaveAddr.ClearBit(2);
                 SlaveAddr1 = SlaveAddr;
                 DataAddr[0] = MemAddL;                
             }
@@ -483,7 +483,7 @@ namespace CH341A_Programmer
             }
             else if (addressType == 6)
             {                
-                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(1); else SlaveAddr = SlaveAddr.ClearBit(1);
+                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
                 SlaveAddr1 = SlaveAddr;
                 DataAddr[0] = MemAddL;
                 DataAddr[1] = MemAddH;

@@ -314,11 +314,11 @@ static int i2c_stream(unsigned int wlen, const unsigned char *w, unsigned int rl
     dev = w[0] >> 1;
     if (dev < 0x50 || dev > 0x5F)
         return 0;
-    /* The block bits, bits 1 to 3 of the device address, stand above the word address. */
+    /* The block bits, bits 0 to 2 of the 7-bit device address, stand above the word address. */
     bytes = i2c.size > 2048 ? 2 : 1;
     for (i = 1; i <= bytes && i < wlen; i++)
         addr = addr << 8 | w[i];
-    addr += (size_t)((dev >> 1) & 7) << (8 * bytes);
+    addr += (size_t)(dev & 7) << (8 * bytes);
     for (i = 1 + bytes; i < wlen; i++)
         i2c.mem[addr++ % i2c.size] = w[i];
     for (i = 0; i < rlen; i++)
