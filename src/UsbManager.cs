@@ -227,9 +227,9 @@ namespace CH341A_Programmer
             byte[] DataAddr = new byte[2];
             int dataAddrBytes = 1;
 
-            // Throws OverflowException for addresses above 0xFFFF. Larger chips therefore cannot
-            // use this path.
-            ushort Saddress = Convert.ToUInt16(address);
+            // Throws OverflowException for addresses above 0xFFFF, except with type 6, which sends
+            // address bit 16 in the device address.
+            ushort Saddress = Convert.ToUInt16(addressType == 6 ? address & 0xFFFF : address);
             byte MemAddH = (byte)((Saddress & 0xFF00) >> 8);
             byte MemAddL = (byte)(Saddress & 0xFF);
 
@@ -278,9 +278,8 @@ namespace CH341A_Programmer
             }
             else if (addressType == 6)
             {               
-                // Two address bytes, plus one extra high bit in the device address. This reaches
-                // 128 KiB in principle, but the UInt16 conversion limits it to 64 KiB.
-                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
+                // Two address bytes, plus address bit 16 in the device address, to reach 128 KiB.
+                if (((byte)(address >> 16)).IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
                 SlaveAddr1 = SlaveAddr;
                 DataAddr[0] = MemAddL;
                 DataAddr[1] = MemAddH;
@@ -438,7 +437,7 @@ namespace CH341A_Programmer
             byte[] DataAddr = new byte[2];
             int dataAddrBytes = 1;
 
-            ushort Saddress = Convert.ToUInt16(address);
+            ushort Saddress = Convert.ToUInt16(addressType == 6 ? address & 0xFFFF : address);
             byte MemAddH = (byte)((Saddress & 0xFF00) >> 8);
             byte MemAddL = (byte)(Saddress & 0xFF);
 
@@ -483,7 +482,7 @@ namespace CH341A_Programmer
             }
             else if (addressType == 6)
             {                
-                if (MemAddH.IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
+                if (((byte)(address >> 16)).IsBitSet(0)) SlaveAddr = SlaveAddr.SetBit(0); else SlaveAddr = SlaveAddr.ClearBit(0);
                 SlaveAddr1 = SlaveAddr;
                 DataAddr[0] = MemAddL;
                 DataAddr[1] = MemAddH;

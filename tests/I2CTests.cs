@@ -14,6 +14,7 @@ namespace CH341A_Programmer.Tests
         [InlineData("CH341", 3, 1024)]
         [InlineData("CH341", 4, 2048)]
         [InlineData("CH341", 5, 8192)]
+        [InlineData("CH341", 6, 131072)]
         [InlineData("CH347", 5, 8192)]
         public void WritesThenReadsEachAddressType(string adapter, int addressType, int chipSize)
         {
