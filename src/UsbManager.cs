@@ -236,11 +236,11 @@ namespace CH341A_Programmer
             if (addressType == 0)
             {
                 SlaveAddr1 = 0;
-                // Type 0 carries the low address byte in the device-address byte and sends a zero
-                // word byte. The shift at the end of the method is applied again on top of this
-                // one.
-                SlaveAddr1 = (byte)(MemAddL << 1);
+                // Type 0 carries the 7-bit address in the device-address byte, shifted into place at
+                // the end of the method, and sends no word byte.
+                SlaveAddr1 = MemAddL;
                 DataAddr[0] = 00;                                
+                dataAddrBytes = 0;
             }
             else if (addressType == 1)
             {                
@@ -444,8 +444,9 @@ namespace CH341A_Programmer
             if (addressType == 0)
             {
                 SlaveAddr1 = 0;
-                SlaveAddr1 = (byte)(MemAddL << 1);
+                SlaveAddr1 = MemAddL;
                 DataAddr[0] = 00;                
+                dataAddrBytes = 0;
             }
             else if (addressType == 1)
             {                
@@ -494,7 +495,7 @@ namespace CH341A_Programmer
         }        
 
         /// <summary>
-        /// Frame layout: device byte, then 1 or 2 word-address bytes (high byte first), then the
+        /// Frame layout: device byte, then 0, 1 or 2 word-address bytes (high byte first), then the
         /// data. For example, 16 data bytes with 2 address bytes make a 19-byte frame. Nothing is
         /// read back.
         /// </summary>

@@ -8,6 +8,8 @@
  *   CH34X_ADAPTER   CH341 (the default), CH347 or none: the adapter that is plugged in.
  *   CH34X_SPI_CHIP  a file that is the SPI chip's memory; its length is the chip's size.
  *   CH34X_I2C_CHIP  the same for the I2C EEPROM.
+ *   CH34X_I2C_NOADDR  set when that EEPROM has no device address (as the X24C01): its device
+ *                   byte carries the 7-bit word address, and the data follows it.
  * A chip whose variable is unset or whose file is missing is absent. Every operation finishes
  * at once, so the busy bits always read clear.
  */
@@ -35,6 +37,7 @@ enum mode { NONE, READ, PROGRAM, REPEAT, ID };
 
 static int opened;
 static struct chip spi, i2c;
+static int noaddr;
 
 /* SPI bus and chip state */
 static int selected, first;
@@ -97,6 +100,7 @@ static intptr_t device_open(void)
         return -1;
     chip_map(&spi, "CH34X_SPI_CHIP");
     chip_map(&i2c, "CH34X_I2C_CHIP");
+    noaddr = getenv("CH34X_I2C_NOADDR") != NULL;
     opened = 1;
     sst = 0;
     return 1;
@@ -312,13 +316,13 @@ static int i2c_stream(unsigned int wlen, const unsigned char *w, unsigned int rl
     if (!opened || i2c.mem == NULL || wlen < 1)
         return 0;
     dev = w[0] >> 1;
-    if (dev < 0x50 || dev > 0x5F)
+    if (!noaddr && (dev < 0x50 || dev > 0x5F))
         return 0;
     /* The block bits, bits 0 to 2 of the 7-bit device address, stand above the word address. */
-    bytes = i2c.size > 2048 ? 2 : 1;
+    bytes = noaddr ? 0 : i2c.size > 2048 ? 2 : 1;
     for (i = 1; i <= bytes && i < wlen; i++)
         addr = addr << 8 | w[i];
-    addr += (size_t)(dev & 7) << (8 * bytes);
+    addr += noaddr ? dev : (size_t)(dev & 7) << (8 * bytes);
     for (i = 1 + bytes; i < wlen; i++)
         i2c.mem[addr++ % i2c.size] = w[i];
     for (i = 0; i < rlen; i++)

@@ -28,11 +28,13 @@ namespace CH341A_Programmer.Tests
         }
 
         /// <summary>
-        /// Plugs in the adapter and lets the library detect it.
+        /// Plugs in the adapter, with an I2C chip that has a device address, and lets the library
+        /// detect it.
         /// </summary>
         public static int Plug(string adapter)
         {
             Environment.SetEnvironmentVariable("CH34X_ADAPTER", adapter);
+            Environment.SetEnvironmentVariable("CH34X_I2C_NOADDR", null);
             Label.Text = "";
             return UsbManager.GetConnectedProgrammer();
         }

@@ -9,6 +9,7 @@ namespace CH341A_Programmer.Tests
     public class I2CTests
     {
         [Theory]
+        [InlineData("CH341", 0, 128)]
         [InlineData("CH341", 1, 256)]
         [InlineData("CH341", 2, 512)]
         [InlineData("CH341", 3, 1024)]
@@ -19,6 +20,7 @@ namespace CH341A_Programmer.Tests
         public void WritesThenReadsEachAddressType(string adapter, int addressType, int chipSize)
         {
             Plug(adapter);
+            Environment.SetEnvironmentVariable("CH34X_I2C_NOADDR", addressType == 0 ? "1" : null);
             string chip = Chip("I2C", new byte[chipSize]);
             byte[] data = Bytes(chipSize, addressType);
 
