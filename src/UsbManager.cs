@@ -1098,7 +1098,7 @@ namespace CH341A_Programmer
             }
             else if(chipSize == 512)
             {
-                if (address < 255)
+                if (address < 256)
                 {
                     cmd[1] = (byte)(address);
                 }
@@ -1625,7 +1625,7 @@ namespace CH341A_Programmer
             }
             else if (chipSize == 512)
             {
-                if (address < 255)
+                if (address < 256)
                 {
                     cmd[0] = 0x02;
                     cmd[1] = (byte)(address);

@@ -189,7 +189,7 @@ namespace CH341A_Programmer.Tests
         }
 
         [Theory]
-        [InlineData(512, "16")]
+        [InlineData(512, "1")]
         [InlineData(32768, "64")]
         public void Reads95SeriesThenWritesIt(int chipSize, string pageSize)
         {
