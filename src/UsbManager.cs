@@ -1003,17 +1003,18 @@ namespace CH341A_Programmer
 
         /// <summary>
         /// Sends only address bits 8 to 23, with the low byte forced to zero. The read address is
-        /// therefore always rounded down to a multiple of 256.
+        /// therefore always rounded down to a multiple of 256. The four don't-care bytes that 0xE8
+        /// takes before its data follow the address.
         /// </summary>
         public static int ReadSPI45(int address, int pageSize, ref byte[] buffer)
         {           
-            byte[] cmd = new byte[4];
+            byte[] cmd = new byte[8];
             cmd[0] = 0xE8;
             cmd[1] = (byte)((address & 0xFF0000) >> 16);
             cmd[2] = (byte)((address & 0xFF00) >> 8);
             cmd[3] = 0x00;
 
-            SPIWrite(0, 0, 4, cmd);
+            SPIWrite(0, 0, 8, cmd);
             return SPIRead(1, 0, pageSize, ref buffer);
         }
 

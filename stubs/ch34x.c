@@ -44,6 +44,7 @@ static int selected, first;
 static enum mode mode;
 static size_t cur;              /* the address of the next data byte */
 static unsigned char repeat;    /* the register that a REPEAT read gives */
+static unsigned int dummy;      /* the don't-care bytes still due before READ data */
 static unsigned char id[3];
 static unsigned int idlen, idpos;
 static int sst;
@@ -157,11 +158,19 @@ static void spi_command(unsigned int len, const unsigned char *buf)
         addr = addr << 8 | buf[i];
     mode = NONE;
     cur = addr;
+    dummy = 0;
 
     switch (op)
     {
     case 0x03:
+        mode = READ;
+        break;
     case 0xE8:
+        /* Three address bytes, then four don't-care bytes, in this stream or the next. */
+        if (len < 4)
+            break;
+        cur = (size_t)buf[1] << 16 | buf[2] << 8 | buf[3];
+        dummy = len < 8 ? 8 - len : 0;
         mode = READ;
         break;
     case 0x02:
@@ -277,7 +286,12 @@ static void spi_data(unsigned int len, unsigned char *buf)
     }
     for (i = 0; i < len; i++)
     {
-        if (mode == READ)
+        if (mode == READ && dummy > 0)
+        {
+            dummy--;
+            buf[i] = 0xFF;
+        }
+        else if (mode == READ)
             buf[i] = spi.mem[cur++ % spi.size];
         else if (mode == REPEAT)
             buf[i] = repeat;
