@@ -25,8 +25,8 @@ namespace CH341A_Programmer
         public static byte BLOCK_ERASE_64K = 0xD8;
         public static byte CHIP_ERASE = 0xC7;
         /// <summary>
-        /// Set true when an operation starts and false when it finishes. Operations that return
-        /// early after a failed SPI init leave it true.
+        /// Set true when an operation starts and false when it finishes, also when it returns early
+        /// after a failed SPI init.
         /// </summary>
         public static bool IsRunning = false;
 
@@ -593,9 +593,13 @@ namespace CH341A_Programmer
 
             CH347DLL.CH347OpenDevice(0);
 
-            // On a failed init the device is left open.
+            // On a failed init the device is closed again.
             if (!CH347Init())
+            {
+                CH347DLL.CH347CloseDevice(0);
+                IsRunning = false;
                 return null;
+            }
 
             idMarkers = ReadIdSpiMode25();
 
@@ -744,6 +748,8 @@ namespace CH341A_Programmer
 
             if (!CH347Init())
             {
+                CH347DLL.CH347CloseDevice(0);
+                IsRunning = false;
                 return null;
             }
 
@@ -1150,6 +1156,8 @@ namespace CH341A_Programmer
                 CH347DLL.CH347OpenDevice(0);
                 if (!CH347Init())
                 {                    
+                    CH347DLL.CH347CloseDevice(0);
+                    IsRunning = false;
                     return;
                 }                    
             }
@@ -1904,6 +1912,8 @@ namespace CH341A_Programmer
                 CH347DLL.CH347OpenDevice(0);
                 if (!CH347Init())
                 {                    
+                    CH347DLL.CH347CloseDevice(0);
+                    IsRunning = false;
                     return;
                 }                    
             }
@@ -1955,6 +1965,8 @@ namespace CH341A_Programmer
                 CH347DLL.CH347OpenDevice(0);
                 if (!CH347Init())
                 {                    
+                    CH347DLL.CH347CloseDevice(0);
+                    IsRunning = false;
                     return;
                 }                    
             }
@@ -2008,6 +2020,8 @@ namespace CH341A_Programmer
                 CH347DLL.CH347OpenDevice(0);
                 if (!CH347Init())
                 {                   
+                    CH347DLL.CH347CloseDevice(0);
+                    IsRunning = false;
                     return;
                 }                    
             }
@@ -2061,6 +2075,8 @@ namespace CH341A_Programmer
                 CH347DLL.CH347OpenDevice(0);
                 if (!CH347Init())
                 {                    
+                    CH347DLL.CH347CloseDevice(0);
+                    IsRunning = false;
                     return;
                 }                    
             }
