@@ -253,6 +253,7 @@ namespace CH341A_Programmer.Tests
                 UsbManager.SPI_Speed = 0;
             }
         }
+
         [Fact]
         public void CH347DeviceInfoKeepsEachFieldApart()
         {
