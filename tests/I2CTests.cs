@@ -20,7 +20,7 @@ namespace CH341A_Programmer.Tests
         public void WritesThenReadsEachAddressType(string adapter, int addressType, int chipSize)
         {
             Plug(adapter);
-            Environment.SetEnvironmentVariable("CH34X_I2C_NOADDR", addressType == 0 ? "1" : null);
+            if (addressType == 0) Environment.SetEnvironmentVariable("CH34X_I2C_NOADDR", "1");
             string chip = Chip("I2C", new byte[chipSize]);
             byte[] data = Bytes(chipSize, addressType);
 
