@@ -123,7 +123,7 @@ namespace CH341A_Programmer
             }
 
             MemoryStream CompleteDump = new MemoryStream();
-            int nitxec = 0;
+            int numinbytes = 0;
             // A page size of zero or less would make the read loop never advance. The clamp to 1
             // prevents that, and comes before the buffer is sized from pageSize, so the clamps
             // below can only shrink the chunk, never grow it past the buffer.
@@ -163,7 +163,7 @@ namespace CH341A_Programmer
                  * Read the next chunk.
                  */
 
-                nitxec += ReadI2CBlock(addressType, Realsize, IOBuffer, pageSize);
+                numinbytes += ReadI2CBlock(addressType, Realsize, IOBuffer, pageSize);
 
                 /*
                  * Append this next chunk to our dump.
