@@ -1277,13 +1277,12 @@ namespace CH341A_Programmer
                 }
                 else if (chipSize > bit32mode)
                 {
-                    // Opcode 2 is PAGE_PROGRAM, sent with a 4-byte address because 4-byte mode was
-                    // enabled above.
-                    Write32BitAddressSPI25(2, readPosition, realPageSize, IOBuffer);
+                    // PAGE_PROGRAM with a 4-byte address, because 4-byte mode was enabled above.
+                    Write32BitAddressSPI25(PAGE_PROGRAM, readPosition, realPageSize, IOBuffer);
                 }
                 else
                 {
-                    WriteSPI25(2, readPosition, realPageSize, IOBuffer);
+                    WriteSPI25(PAGE_PROGRAM, readPosition, realPageSize, IOBuffer);
                 }
 
                 // Polls status bit 0 until the page program finishes. Starting the next command
@@ -1432,7 +1431,7 @@ namespace CH341A_Programmer
         {
             byte[] register = new byte[1] { 0xff };
 
-            ReadRegisterSPI25(ref register, 0x05);
+            ReadRegisterSPI25(ref register, READ_STATUS_REG1);
 
             BitArray regBit = new BitArray(register);
 
@@ -1446,7 +1445,7 @@ namespace CH341A_Programmer
         {
             byte[] buffer = new byte[2];
 
-            SPIWrite(1, 0, 1, new byte[] { 0x50 });
+            SPIWrite(1, 0, 1, new byte[] { EWSR });
 
             /* Reset Status Bit */
             buffer[0] = operationCode;
@@ -1458,7 +1457,7 @@ namespace CH341A_Programmer
         {
             byte[] buffer = new byte[3];
 
-            SPIWrite(1, 0, 1, new byte[] { 0x50 });
+            SPIWrite(1, 0, 1, new byte[] { EWSR });
 
             /* Reset Status Bit */
             buffer[0] = operationCode;
@@ -1628,7 +1627,7 @@ namespace CH341A_Programmer
 
             if (chipSize < 512)
             {
-                cmd[0] = 0x2;
+                cmd[0] = PAGE_PROGRAM;
                 cmd[1] = (byte)(address);
                 cmdLen = 2;
             }
@@ -1636,7 +1635,7 @@ namespace CH341A_Programmer
             {
                 if (address < 256)
                 {
-                    cmd[0] = 0x02;
+                    cmd[0] = PAGE_PROGRAM;
                     cmd[1] = (byte)(address);
                 }
                 else
@@ -1649,14 +1648,14 @@ namespace CH341A_Programmer
             }
             else if (chipSize > 512 && chipSize <= 65536)
             {
-                cmd[0] = 0x2;
+                cmd[0] = PAGE_PROGRAM;
                 cmd[1] = (byte)((address & 0xFF00) >> 8);
                 cmd[2] = (byte)(address & 0xFF);
                 cmdLen = 3;
             }
             else if (chipSize > 65536)
             {
-                cmd[0] = 0x02;
+                cmd[0] = PAGE_PROGRAM;
                 cmd[1] = (byte)((address & 0xFF0000) >> 16);
                 cmd[2] = (byte)((address & 0xFF00) >> 8);
                 cmd[3] = (byte)(address & 0xFF);
@@ -1921,7 +1920,7 @@ namespace CH341A_Programmer
             EnableWrite();
             SPIWrite(1, 0, 1, new byte[] { 0x62 });
             SPIWrite(1, 0, 1, new byte[] { 0x60 });
-            SPIWrite(1, 0, 1, new byte[] { 0xC7 });
+            SPIWrite(1, 0, 1, new byte[] { CHIP_ERASE });
 
             // The wait has no timeout, so a chip that never clears bit 0 keeps the caller here.
             while (BusySPI25())
