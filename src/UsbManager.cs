@@ -189,10 +189,9 @@ namespace CH341A_Programmer
                     }
                     else
                     {
-                        int val = pb.Value + 1;
                         // Marshals the update to the UI thread when this loop runs on a worker
                         // thread.
-                        UpdateProgress(pb, val);
+                        UpdateProgress(pb, pb.Value + 1);
                     }
                 }
 
@@ -235,7 +234,6 @@ namespace CH341A_Programmer
 
             if (addressType == 0)
             {
-                SlaveAddr1 = 0;
                 // Type 0 carries the 7-bit address in the device-address byte, shifted into place at
                 // the end of the method, and sends no word byte.
                 SlaveAddr1 = MemAddL;
@@ -394,8 +392,7 @@ namespace CH341A_Programmer
                     }
                     else
                     {
-                        int val = pb.Value + 1;
-                        UpdateProgress(pb, val);
+                        UpdateProgress(pb, pb.Value + 1);
                     }
                 }
 
@@ -443,7 +440,6 @@ namespace CH341A_Programmer
 
             if (addressType == 0)
             {
-                SlaveAddr1 = 0;
                 SlaveAddr1 = MemAddL;
                 DataAddr[0] = 00;                
                 dataAddrBytes = 0;
@@ -826,8 +822,6 @@ namespace CH341A_Programmer
             
             byte[] IOBuffer = new byte[realPageSize];
 
-            int bufferLen = IOBuffer.Length;
-
             if (pb != null)
             {
                 pb.Maximum = (chipSize + realPageSize - 1) / realPageSize;
@@ -872,8 +866,7 @@ namespace CH341A_Programmer
                     }
                     else
                     {
-                        int val = pb.Value + 1;
-                        UpdateProgress(pb, val);
+                        UpdateProgress(pb, pb.Value + 1);
                     }
                 }
             }
@@ -960,8 +953,6 @@ namespace CH341A_Programmer
 
             byte[] IOBuffer = new byte[realPageSize];
 
-            int bufferLen = IOBuffer.Length;
-
             if (pb != null)
             {
                 pb.Maximum = (chipSize + realPageSize - 1) / realPageSize;
@@ -994,8 +985,7 @@ namespace CH341A_Programmer
                     }
                     else
                     {
-                        int val = pb.Value + 1;
-                        UpdateProgress(pb, val);
+                        UpdateProgress(pb, pb.Value + 1);
                     }
                 }
             }
@@ -1038,8 +1028,6 @@ namespace CH341A_Programmer
 
             byte[] IOBuffer = new byte[realPageSize];
 
-            int bufferLen = IOBuffer.Length;
-
             if (pb != null)
             {
                 pb.Maximum = (chipSize + realPageSize - 1) / realPageSize;
@@ -1072,8 +1060,7 @@ namespace CH341A_Programmer
                     }
                     else
                     {
-                        int val = pb.Value + 1;
-                        UpdateProgress(pb, val);
+                        UpdateProgress(pb, pb.Value + 1);
                     }
                 }
             }
@@ -1302,8 +1289,7 @@ namespace CH341A_Programmer
                     }
                     else
                     {
-                        int val = pb.Value + 1;
-                        UpdateProgress(pb, val);
+                        UpdateProgress(pb, pb.Value + 1);
                     }
                 }
             } //End while
@@ -1516,8 +1502,7 @@ namespace CH341A_Programmer
                     }
                     else
                     {
-                        int val = pb.Value + 1;
-                        UpdateProgress(pb, val);
+                        UpdateProgress(pb, pb.Value + 1);
                     }
                 }
             } //End while
@@ -1605,8 +1590,7 @@ namespace CH341A_Programmer
                     }
                     else
                     {
-                        int val = pb.Value + 1;
-                        UpdateProgress(pb, val);
+                        UpdateProgress(pb, pb.Value + 1);
                     }
                 }
             }
@@ -1925,8 +1909,7 @@ namespace CH341A_Programmer
             // The wait has no timeout, so a chip that never clears bit 0 keeps the caller here.
             while (BusySPI25())
             {
-                string text = "Chip earsing in progress.";
-                UpdateLabel(label.GetCurrentParent(), label, text);
+                UpdateLabel(label.GetCurrentParent(), label, "Chip earsing in progress.");
             }
                 
 
@@ -1974,8 +1957,7 @@ namespace CH341A_Programmer
 
             while (BusySPI45())
             {
-                string text = "Chip earsing in progress.";
-                UpdateLabel(label.GetCurrentParent(), label, text);
+                UpdateLabel(label.GetCurrentParent(), label, "Chip earsing in progress.");
             }
             
             if (ConnectedProgrammer == 1)
@@ -2038,8 +2020,7 @@ namespace CH341A_Programmer
 
             while (BusySPI25())
             {
-                string text = "Chip locking in progress.";
-                UpdateLabel(label.GetCurrentParent(), label, text);
+                UpdateLabel(label.GetCurrentParent(), label, "Chip locking in progress.");
             }
 
             DisableWrite();
@@ -2085,8 +2066,7 @@ namespace CH341A_Programmer
 
             while (BusySPI25())
             {
-                string text = "Chip unlocking in progress.";
-                UpdateLabel(label.GetCurrentParent(), label, text);
+                UpdateLabel(label.GetCurrentParent(), label, "Chip unlocking in progress.");
             }
 
             DisableWrite();
