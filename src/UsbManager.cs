@@ -130,7 +130,7 @@ namespace CH341A_Programmer
             if (pageSize < 0x01) pageSize = 0x01;
 
             byte[] IOBuffer = new byte[pageSize];
-            long Realsize = 0;
+            long readAddress = 0;
 
             if (pageSize > IOBuffer.Length)
                 pageSize = IOBuffer.Length;
@@ -146,13 +146,13 @@ namespace CH341A_Programmer
                 pb.Value = 0;
             }
 
-            while (Realsize < chipSize)
+            while (readAddress < chipSize)
             {
                 /*
                  * Make sure we don't overflow the buffer on the last chunk.
                  */
 
-                int MaxChunk = chipSize - (int)Realsize;
+                int MaxChunk = chipSize - (int)readAddress;
 
                 // Only the last chunk can be short. For example, chipSize 1000 with page 64 ends
                 // with a 40-byte read.
@@ -163,7 +163,7 @@ namespace CH341A_Programmer
                  * Read the next chunk.
                  */
 
-                numinbytes += ReadI2CBlock(addressType, Realsize, IOBuffer, pageSize);
+                numinbytes += ReadI2CBlock(addressType, readAddress, IOBuffer, pageSize);
 
                 /*
                  * Append this next chunk to our dump.
@@ -175,7 +175,7 @@ namespace CH341A_Programmer
                  * Advance the read address past the chunk we just read.
                  */
 
-                Realsize += pageSize;
+                readAddress += pageSize;
 
                 if (pb != null)
                 {
